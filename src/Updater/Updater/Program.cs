@@ -27,9 +27,7 @@ namespace Updater
                 try
                 {
                     // Copy the contents of the temporary folder to the main folder (overwriting existing files)
-                    var sourceDir = new DirectoryInfo(updateTempExtractPath);
-                    var targetDir = new DirectoryInfo(updateDestinationPath);
-                    CopyFilesRecursively(sourceDir, targetDir);
+                    CopyFilesRecursively(new DirectoryInfo(updateTempExtractPath), new DirectoryInfo(updateDestinationPath));
 
                     Console.WriteLine("Files updated successfully.");
 
